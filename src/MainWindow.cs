@@ -286,8 +286,8 @@ namespace MS4AppECUpdater
             switch (recordType)
             {
                 case 0:
-                    // The data must end inside the 256 kb codespace.
-                    if (b12address + data.Length < EC_SIZE_256)
+                    // The data must fit inside the 256 kb codespace; it may end on its last byte.
+                    if (b12address + data.Length <= EC_SIZE_256)
                     {
                         for (int i = 0; i < data.Length; i++)
                         {
@@ -712,13 +712,12 @@ namespace MS4AppECUpdater
             {
                 if (true == noButtonPresses)
                 {
-                    // In silent mode the app shuts down without external power, yet kickoff_Update
-                    // is still called on the same path.
                     if (ecDriver.ReadEcWord(CHARGER_PRESENT_REG, out readValue))
                     {
                         if (1 != readValue)
                         {
                             App.Current.Shutdown();
+                            return;
                         }
                     }
                     kickoff_Update();
