@@ -27,7 +27,7 @@ static int device;
 #define DEVICE_HANDLE ((void *)&device)
 #define INVALID_HANDLE_VALUE ((void *)(intptr_t)-1)
 
-/* Charger present, version 1.01, 256 kb chip, update compatibility 1, running from slot B. */
+/* Charger present, version 1.01, 256 kb chip, update compatibility 1, slot code 0x42 (MainWindow then writes slot A). */
 static uint16_t registers[256] = { [0x84] = 1, [0x90] = 0x0101, [0xAC] = 0x2000, [0xAD] = 1, [0xF0] = 0x42, [0xF1] = 0 };
 static uint8_t flash[FLASH_SIZE] = { [0 ... FLASH_SIZE - 1] = 0xFF };
 static int update_mode;
