@@ -268,7 +268,7 @@ namespace MS4AppECUpdater
                 }
                 // The sum of all record bytes including the checksum must be zero modulo 256.
                 // Example: ":0100000001FE" gives 1 + 0 + 0 + 0 + 1 + 254 = 256.
-                int sum = dataLen + b12address / 256 + b12address % 256 + recordType + checkSum; /* Start with the fixed fields. */
+                int sum = dataLen + (b12address - baseAddress) / 256 + (b12address - baseAddress) % 256 + recordType + checkSum; /* Start with the fixed fields. */
                 for (int i = 0; i < dataLen; i++)
                 {
                     sum += data[i];
