@@ -541,7 +541,7 @@ namespace MS4AppECUpdater
                 compatibilityVersion = 0;
             }
             // The reported compatibility value must be 1, or 0xFFFF, which is also accepted.
-            if ((UPDATE_COMPATIBILITY_VERSION != compatibilityVersion) && (0xFFFF != compatibilityVersion))
+            if ((false == ecNotResponding) && (UPDATE_COMPATIBILITY_VERSION != compatibilityVersion) && (0xFFFF != compatibilityVersion))
             {
                 textBoxInfo.Text += Write(StringFailed) + ": ";
                 textBoxInfo.Text += WriteLine(StringIncompatible);
