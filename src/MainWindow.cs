@@ -787,15 +787,15 @@ namespace MS4AppECUpdater
 
         private void kickoff_Update()
         {
-            // Progress maximum covers the write and read passes (two ticks per page), plus 5% for
-            // the erase pause. Example: 2000 pages give 4000 + 200 = 4200.
+            // Progress maximum covers the write, read and compare passes (three ticks per page),
+            // plus 5% for the erase pause. Example: 2000 pages give 6000 + 300 = 6300.
             uint pagesToWrite = chipSize256 ? APP_PAGES_256 : APP_PAGES_128;
             textBoxInfo.Text += WriteLine("");
             textBoxInfo.Text += Write(StringLoadingEc) + ": " + newECversion;
             textBoxInfo.Text += WriteLine("");
             buttonUpdate.Visibility = Visibility.Hidden;
             pb1.Value = 0;
-            pb1.Maximum = (pagesToWrite * 2);
+            pb1.Maximum = (pagesToWrite * 3);
             pb1.Maximum = pb1.Maximum + (pb1.Maximum / 20);
             pb1.Visibility = Visibility.Visible;
             BackgroundWorker worker = new BackgroundWorker();
@@ -858,9 +858,9 @@ namespace MS4AppECUpdater
                             {
                                 // Each of the 20 pauses adds a twentieth of the extra 5% headroom
                                 // added to the bar maximum. Example: 256 kb chip writes 2000
-                                // pages, so twentieth = 4000 / 20 / 20 = 10 and the pause phase
-                                // advances the bar by 200.
-                                twentieth = (int)((pagesToWrite * 2) / 20 / 20);
+                                // pages, so twentieth = 6000 / 20 / 20 = 15 and the pause phase
+                                // advances the bar by 300.
+                                twentieth = (int)((pagesToWrite * 3) / 20 / 20);
                                 for (i = 0; i < 20; i++)
                                 {
                                     Thread.Sleep(100);
