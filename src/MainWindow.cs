@@ -936,6 +936,7 @@ namespace MS4AppECUpdater
                                     // The info row is erased and both the CRC page and the count
                                     // page are rewritten on every retry, because erasing the row
                                     // clears both.
+                                    updateCount++;
                                     for (int retry = 0; retry < 10; retry++)
                                     {
                                         success = true;
@@ -959,7 +960,6 @@ namespace MS4AppECUpdater
                                                 }
                                             }
                                             /* Write count page and check. */
-                                            updateCount++;
                                             for (i = 0; i < EC_PAGE_SIZE; i++)
                                             {
                                                 code[i] = 0xFF;
