@@ -995,11 +995,14 @@ namespace MS4AppECUpdater
                                 /* Exit */
                                 if (true == success)
                                 {
-                                    // Leaving update mode is retried up to 10 times, 100 ms apart.
+                                    // Leaving update mode is retried up to 10 times, 100 ms apart;
+                                    // the update fails if every attempt is refused.
+                                    success = false;
                                     for (int retry = 0; retry < 10; retry++)
                                     {
                                         if (ecDriver.WriteEcWord(ISP_EXIT_MODE_REG, 0xA5) == true)
                                         {
+                                            success = true;
                                             // Exit code 1 is set outside WinPE only.
                                             if (false == File.Exists(WPEUTIL_FILE)) Environment.ExitCode = 1;
                                             if (false == noReboot)
