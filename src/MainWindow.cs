@@ -18,7 +18,6 @@ namespace MS4AppECUpdater
     /// </summary>
     public partial class MainWindow : Window
     {
-#pragma warning disable 0169, 0414
         private const string WPEUTIL_FILE = @"X:\Windows\System32\wpeutil.exe";
 
         private DriverAccess ecDriver;
