@@ -557,7 +557,7 @@ namespace MS4AppECUpdater
                     chipID = 0;
                 }
                 // A chip ID with a zero low byte means a 256 kb part; anything else means 128 kb.
-                chipSize256 = (0 == (chipID & 0xFF)) ? true : false;
+                chipSize256 = (0 == (chipID & 0xFF));
             }
             else
             {
@@ -576,8 +576,8 @@ namespace MS4AppECUpdater
             {
                 // The version word holds major in the high byte and minor in the low byte.
                 // Example: 0x0312 is 3.18.
-                currentECversionMajor = (byte)((readValue >> 8) & 0xFF);
-                currentECversionMinor = (byte)(readValue & 0xFF);
+                currentECversionMajor = (readValue >> 8) & 0xFF;
+                currentECversionMinor = readValue & 0xFF;
             }
             else
             {
@@ -632,7 +632,7 @@ namespace MS4AppECUpdater
             /* Initialize CODESPACE to all 0xFF. */
             for (int i = 0; i < EC_SIZE_256; i++)
             {
-                codespace[i] = (byte)(0xFF);
+                codespace[i] = 0xFF;
             }
             /* Read the new EC code into CODESPACE. */
             using (MemoryStream ms = new MemoryStream(Properties.Resources.MS4_FW_UPDATER))
@@ -838,18 +838,18 @@ namespace MS4AppECUpdater
                                 infoAddress = APP_A_INFO_START_ADDRESS;
                                 // fw is sized for the 256 kb application; on a 128 kb chip only
                                 // the first appSize bytes are filled and used.
-                                Array.Copy(codespace, (int)appStart, fw, 0, (int)appSize);
+                                Array.Copy(codespace, appStart, fw, 0, appSize);
                                 // The info page copied here is the 64 bytes taken from the image
                                 // at the CRC start address, later written at infoAddress +
                                 // CRC_OFFSET.
-                                Array.Copy(codespace, (int)APP_A_256_CRC_START_ADDRESS, info, 0, EC_PAGE_SIZE);
+                                Array.Copy(codespace, APP_A_256_CRC_START_ADDRESS, info, 0, EC_PAGE_SIZE);
                             }
                             else
                             {
                                 appStart = chipSize256 ? APP_B_256_START_ADDRESS : APP_B_128_START_ADDRESS;
                                 infoAddress = APP_B_INFO_START_ADDRESS;
-                                Array.Copy(codespace, (int)appStart, fw, 0, (int)appSize);
-                                Array.Copy(codespace, (int)APP_B_256_CRC_START_ADDRESS, info, 0, EC_PAGE_SIZE);
+                                Array.Copy(codespace, appStart, fw, 0, appSize);
+                                Array.Copy(codespace, APP_B_256_CRC_START_ADDRESS, info, 0, EC_PAGE_SIZE);
                             }
                             // Erase covers the whole target slot; every later write assumes erased
                             // flash.
