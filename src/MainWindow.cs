@@ -336,7 +336,7 @@ namespace MS4AppECUpdater
             StringBuilder cs = new StringBuilder(2);
             int i;
             int numDataBytes = 0;
-            for (i = 0; i < 16; i++)
+            for (i = 0; i < HEX_RECORD_LENGTH; i++)
             {
                 byte val = codespace[address + i];
                 dataBytes.Append(Byte2HexChar(val));
@@ -350,7 +350,7 @@ namespace MS4AppECUpdater
             {
                 return "";
             }
-            sum += 16 + 0 + 0;
+            sum += HEX_RECORD_LENGTH;
             extendedAddress = address - baseAddress;
             sum += extendedAddress / 256;
             sum += extendedAddress % 256;
