@@ -1097,10 +1097,8 @@ namespace MS4AppECUpdater
                     ecDriver.WritePage(rowAddress, code, EC_PAGE_SIZE);
                     Array.Copy(fw, (offset + EC_PAGE_SIZE), code, 0, EC_PAGE_SIZE);
                     ecDriver.WritePage((rowAddress + EC_PAGE_SIZE), code, EC_PAGE_SIZE);
-                    // UPDATE_COUNT_OFFSET is 128, which equals two pages, so this writes the third
-                    // page of the row.
-                    Array.Copy(fw, (offset + UPDATE_COUNT_OFFSET), code, 0, EC_PAGE_SIZE);
-                    ecDriver.WritePage((rowAddress + UPDATE_COUNT_OFFSET), code, EC_PAGE_SIZE);
+                    Array.Copy(fw, (offset + (EC_PAGE_SIZE * 2)), code, 0, EC_PAGE_SIZE);
+                    ecDriver.WritePage((rowAddress + (EC_PAGE_SIZE * 2)), code, EC_PAGE_SIZE);
                     Array.Copy(fw, (offset + (EC_PAGE_SIZE * 3)), code, 0, EC_PAGE_SIZE);
                     ecDriver.WritePage((rowAddress + (EC_PAGE_SIZE * 3)), code, EC_PAGE_SIZE);
                     ecDriver.SelectPage(rowAddress);
@@ -1108,7 +1106,7 @@ namespace MS4AppECUpdater
                     Array.Copy(code, 0, row, 0, EC_PAGE_SIZE);
                     ecDriver.ReadPage((rowAddress + EC_PAGE_SIZE), out code, EC_PAGE_SIZE);
                     Array.Copy(code, 0, row, EC_PAGE_SIZE, EC_PAGE_SIZE);
-                    ecDriver.ReadPage((rowAddress + UPDATE_COUNT_OFFSET), out code, EC_PAGE_SIZE);
+                    ecDriver.ReadPage((rowAddress + (EC_PAGE_SIZE * 2)), out code, EC_PAGE_SIZE);
                     Array.Copy(code, 0, row, (EC_PAGE_SIZE * 2), EC_PAGE_SIZE);
                     ecDriver.ReadPage((rowAddress + (EC_PAGE_SIZE * 3)), out code, EC_PAGE_SIZE);
                     Array.Copy(code, 0, row, (EC_PAGE_SIZE * 3), EC_PAGE_SIZE);
